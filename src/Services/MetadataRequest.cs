@@ -1,0 +1,6 @@
+namespace RedshiftSQLab.Services;
+
+/// <summary>
+/// Equality compares Parameters by reference, not by element values.
+/// </summary>
+internal sealed record MetadataRequest(string Sql, string[] Parameters);
