@@ -26,7 +26,6 @@ internal sealed class RoundedInputBorder : NativeWindow
         input.HandleCreated += HandleCreated;
         input.HandleDestroyed += HandleDestroyed;
         input.SizeChanged += RefreshShape;
-        input.DpiChangedAfterParent += RefreshShape;
         input.EnabledChanged += RefreshBorder;
         input.BackColorChanged += RefreshBorder;
         input.Enter += RefreshBorder;
@@ -92,7 +91,7 @@ internal sealed class RoundedInputBorder : NativeWindow
         else
         {
             // A 3-pixel radius at 96 DPI scales with the device; at 144 DPI it is 4.5 pixels.
-            using var path = Outline(new RectangleF(0, 0, input.Width, input.Height), 3 * input.DeviceDpi / 96.0f);
+            using var path = Outline(new RectangleF(0, 0, input.Width, input.Height), 3 * PlatformGaps.SystemDpi / 96.0f);
             roundedRegion = new Region(path);
         }
         input.Region = roundedRegion;
@@ -124,7 +123,7 @@ internal sealed class RoundedInputBorder : NativeWindow
         try
         {
             using var graphics = Graphics.FromHdc(dc);
-            float deviceScale = input.DeviceDpi / 96.0f;
+            float deviceScale = PlatformGaps.SystemDpi / 96.0f;
             float border = Math.Max(1, deviceScale);
             // A background-coloured band twice the border width covers the native square border
             // inside the rounded outline.
@@ -150,7 +149,6 @@ internal sealed class RoundedInputBorder : NativeWindow
         input.HandleCreated -= HandleCreated;
         input.HandleDestroyed -= HandleDestroyed;
         input.SizeChanged -= RefreshShape;
-        input.DpiChangedAfterParent -= RefreshShape;
         input.EnabledChanged -= RefreshBorder;
         input.BackColorChanged -= RefreshBorder;
         input.Enter -= RefreshBorder;

@@ -90,7 +90,6 @@ internal sealed class SqlDocument : TabPage
         ResultSurface.Controls.Add(Results);
         ResultSurface.Controls.Add(StopButton);
         ResultSurface.SizeChanged += (_, _) => LayoutResultToolbar();
-        ResultSurface.DpiChangedAfterParent += (_, _) => LayoutResultToolbar();
         LayoutResultToolbar();
     }
 
@@ -133,7 +132,7 @@ internal sealed class SqlDocument : TabPage
 
     private void LayoutResultToolbar()
     {
-        float scale = ResultSurface.DeviceDpi / 96.0f;
+        float scale = PlatformGaps.SystemDpi / 96.0f;
         // Tabs are 34 pixels high at 96 DPI, about 51 at 144 DPI; ItemSize is set only on change
         // to avoid needless relayout.
         int tabHeight = (int)Math.Ceiling(34 * scale);

@@ -192,7 +192,7 @@ internal sealed class SqlEditor : Scintilla
     {
         // At least three digits wide, so the margin does not widen while the document is short.
         var digits = Math.Max(3, Lines.Count.ToString().Length);
-        var width = TextWidth(Style.LineNumber, new string('9', digits)) + (14 * DeviceDpi / 96);
+        var width = TextWidth(Style.LineNumber, new string('9', digits)) + (14 * PlatformGaps.SystemDpi / 96);
         if (Margins[0].Width != width) Margins[0].Width = width;
     }
 

@@ -19,7 +19,7 @@ internal sealed class CsvPreviewForm : ReferenceForm
     private bool overwrite;
     private readonly Func<MetadataRequest, Task<QueryResult>>? readMetadata;
     private readonly ComboBox s3Profiles = Choice(), schema = Choice(), table = Choice();
-    private readonly TextBox secret = new() { UseSystemPasswordChar = true, Dock = DockStyle.Fill }, role = new() { Dock = DockStyle.Fill, Enabled = false, PlaceholderText = "例：arn:aws:iam::123456789012:role/RedshiftCopyUnload" };
+    private readonly TextBox secret = new() { UseSystemPasswordChar = true, Dock = DockStyle.Fill }, role = new HintTextBox() { Dock = DockStyle.Fill, Enabled = false, PlaceholderText = "例：arn:aws:iam::123456789012:role/RedshiftCopyUnload" };
     private readonly TextBox sourcePath = new() { Dock = DockStyle.Fill };
     private readonly CheckBox sameAuth = new() { Text = "S3と同じ認証情報", Checked = true, AutoSize = true }, roleAuth = new() { Text = "IAMロール", AutoSize = true }, header = new() { Text = "1行目は列名", Checked = true, AutoSize = true };
     private readonly ReferenceButton open = Button("CSVを選択"), checkS3 = Button("接続チェック", "success"), start = Button("インポート開始", "success"), cancel = Button("中止", "danger");
@@ -190,7 +190,7 @@ internal sealed class CsvPreviewForm : ReferenceForm
         // The old column list and tables are cleared first, so a failed query leaves start
         // disabled instead of pairing with a stale table.
         loadingCatalog = true; schema.Enabled = table.Enabled = false; targetColumns = []; table.Items.Clear(); UpdatePairs();
-        try { var result = await readMetadata(MetadataQueries.Objects(selectedSchema)); if (result is not null) table.Items.AddRange(result.Rows.Select(row => row[0]).OfType<string>().ToArray()); }
+        try { var result = await readMetadata(MetadataQueries.Objects(selectedSchema, SqlSourceKind.Table)); if (result is not null) table.Items.AddRange(result.Rows.Select(row => row[0]).OfType<string>().ToArray()); }
         catch (Exception exception) { ShowError(exception, "取り込み先のテーブル一覧を取得できませんでした。"); }
         finally { loadingCatalog = false; schema.Enabled = table.Enabled = true; UpdateAvailability(); }
     }

@@ -41,7 +41,7 @@ internal sealed class S3FolderForm : ReferenceForm
         foreach(DataGridViewColumn column in grid.Columns) column.SortMode=DataGridViewColumnSortMode.NotSortable;
         layout.Controls.Add(grid,0,1);
         layout.Controls.Add(new Label { AutoSize=true, Dock=DockStyle.Fill, Text = "ファイルは更新日時、バケットは作成日時を表示します。フォルダーの日時は取得できないため「—」と表示します。" },0,2);
-        var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,FlowDirection=FlowDirection.RightToLeft},cancel=new ReferenceButton{Text="キャンセル",AutoSize=true,MinimumSize=new(110,30)};
+        var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,FlowDirection=FlowDirection.RightToLeft}; var cancel=new ReferenceButton{Text="キャンセル",AutoSize=true,MinimumSize=new(110,30)};
         cancel.Click += (_,_) => Close(); CancelButton=cancel;
         actions.Controls.AddRange(new Control[]{cancel,choose,progress}); layout.Controls.Add(actions,0,3); Controls.Add(layout);
         path.Text=settings.Bucket.Length==0?"":"s3://"+settings.Bucket+"/"+settings.Prefix;

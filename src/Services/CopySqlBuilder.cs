@@ -13,7 +13,7 @@ internal static class CopySqlBuilder
     {
         if (text.Length > 2_097_152) throw new ArgumentException("列指定が大きすぎます。");
         string[] columns = text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n').Split('\n');
-        if (columns.Length > 1 && columns[^1].Length == 0) columns = columns[..^1];
+        if (columns.Length > 1 && columns[^1].Length == 0) Array.Resize(ref columns, columns.Length - 1);
         ValidateColumns(columns, expectedColumns);
         return columns;
     }

@@ -103,7 +103,7 @@ internal static class ReferenceTheme
         var bounds = tabs.GetTabRect(index);
         // Scales the 16 px close glyph at 96 DPI; at 144 DPI it becomes 24 px and sits 4 px inside
         // the tab's right edge.
-        int size = (int)Math.Round(16 * tabs.DeviceDpi / 96.0);
+        int size = (int)Math.Round(16 * PlatformGaps.SystemDpi / 96.0);
         return new Rectangle(bounds.Right - size - 4, bounds.Top + (bounds.Height - size) / 2, size, size);
     }
 
