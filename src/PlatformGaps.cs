@@ -8,7 +8,8 @@ internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, D
 internal static class PlatformGaps
 {
     // Mono has no Control.DeviceDpi; the program runs SystemAware, so the system DPI holds for the whole run.
-    internal static readonly int SystemDpi = GetSystemDpi();
+    internal static int SystemDpi => systemDpi.Value;
+    private static readonly Lazy<int> systemDpi = new(GetSystemDpi);
 
     private static int GetSystemDpi()
     {

@@ -82,7 +82,7 @@ internal static class Ui
     internal static ConnectionSettings Warehouse => new()
     {
         Host = "127.0.0.1", Port = 5439, Database = "dev", SslMode = "require",
-        User = Environment.GetEnvironmentVariable("REDSHIFT_USER") ?? "redshift",
-        Password = Environment.GetEnvironmentVariable("REDSHIFT_PASSWORD") ?? "redshift",
+        User = Environment.GetEnvironmentVariable("REDSHIFT_USER") ?? "awsuser",
+        Password = Environment.GetEnvironmentVariable("REDSHIFT_PASSWORD") ?? "Redshift-Lab1",
     };
 }
