@@ -43,11 +43,11 @@ internal sealed class Form1 : ReferenceForm
         MinimumSize = new Size(800, 500);
         StartPosition = FormStartPosition.CenterScreen;
         syntax = LoadSyntax(out var syntaxError);
-        Explorer = new ObjectExplorer(ReadMetadataAsync) { Dock = DockStyle.Fill };
+        Explorer = new ObjectExplorer(ReadMetadataAsync) { Dock = DockStyle.Fill, ReservedWords = syntax.ReservedWords };
         Explorer.InsertSql += sql => InsertIntoEditor(sql);
 
         var menu = new MenuStrip { Dock = DockStyle.Top };
-        menu.Items.Add(Menu("ファイル(&F)",
+        menu.Items.Add(MenuGroup("ファイル(&F)",
             ("new", "新規(&N)", Keys.Control | Keys.N), ("open", "開く(&O)…", Keys.Control | Keys.O),
             ("save", "保存(&S)", Keys.Control | Keys.S), ("saveAs", "名前を付けて保存(&A)…", Keys.Control | Keys.Shift | Keys.S), null,
             ("close", "閉じる(&C)", Keys.Control | Keys.W), ("closeAll", "すべて閉じる(&L)", Keys.None), null,
@@ -55,7 +55,7 @@ internal sealed class Form1 : ReferenceForm
             ("exit", "終了(&X)", Keys.None)));
         // The editor handles its own clipboard and undo keys, so these items only display them and
         // text boxes elsewhere keep their usual keys.
-        menu.Items.Add(Menu("編集(&E)",
+        menu.Items.Add(MenuGroup("編集(&E)",
             ("undo", "元に戻す(&U)", Keys.None), ("redo", "やり直し(&R)", Keys.None), null,
             ("cut", "切り取り(&T)", Keys.None), ("copy", "コピー(&C)", Keys.None), ("paste", "貼り付け(&P)", Keys.None),
             ("delete", "削除(&D)", Keys.None), ("selectAll", "すべて選択(&A)", Keys.None), null,
@@ -63,12 +63,12 @@ internal sealed class Form1 : ReferenceForm
             ("replace", "置換(&H)…", Keys.Control | Keys.H), null,
             ("upper", "大文字に変換", Keys.Control | Keys.Shift | Keys.U), ("lower", "小文字に変換", Keys.Control | Keys.U),
             ("format", "SQLを整形", Keys.Control | Keys.Shift | Keys.F), ("complete", "入力補完", Keys.None)));
-        menu.Items.Add(Menu("SQL(&Q)",
+        menu.Items.Add(MenuGroup("SQL(&Q)",
             ("connect", "接続(&C)…", Keys.None), ("disconnect", "切断(&D)", Keys.None), null,
             ("execute", "実行(&E)", Keys.F5), ("cancel", "実行を中止", Keys.None), null,
             ("history", "SQL履歴(&H)…", Keys.Control | Keys.Shift | Keys.H)));
-        menu.Items.Add(Menu("ツール(&T)", ("s3", "S3設定(&S)…", Keys.None), ("import", "CSVからインポート(&I)…", Keys.None)));
-        menu.Items.Add(Menu("ヘルプ(&H)", ("homepage", "作者のHP", Keys.None), ("version", "バージョン情報(&V)", Keys.None)));
+        menu.Items.Add(MenuGroup("ツール(&T)", ("s3", "S3設定(&S)…", Keys.None), ("import", "CSVからインポート(&I)…", Keys.None)));
+        menu.Items.Add(MenuGroup("ヘルプ(&H)", ("homepage", "作者のHP", Keys.None), ("version", "バージョン情報(&V)", Keys.None)));
         foreach (var (command, keys) in new[] { ("undo", "Ctrl+Z"), ("redo", "Ctrl+Y"), ("cut", "Ctrl+X"), ("copy", "Ctrl+C"), ("paste", "Ctrl+V"), ("delete", "Del"), ("selectAll", "Ctrl+A"), ("complete", "Ctrl+Space"), ("exit", "Alt+F4") })
             menuItems[command].ShortcutKeyDisplayString = keys;
         MainMenuStrip = menu;
@@ -125,7 +125,7 @@ internal sealed class Form1 : ReferenceForm
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) { error = ex; return SqlSyntaxDefinition.Defaults(); }
     }
 
-    private ToolStripMenuItem Menu(string text, params (string Command, string Text, Keys Keys)?[] entries)
+    private ToolStripMenuItem MenuGroup(string text, params (string Command, string Text, Keys Keys)?[] entries)
     {
         var menu = new ToolStripMenuItem(text);
         foreach (var entry in entries)
@@ -516,7 +516,6 @@ internal sealed class Form1 : ReferenceForm
     {
         if (disposing)
         {
-            foreach (var document in Documents.ToArray()) document.Dispose();
             Connection?.Dispose();
             connectionGate.Dispose();
         }
