@@ -78,7 +78,7 @@ internal sealed class Form1 : ReferenceForm
         {
             if (command == "|") { toolbar.Items.Add(new ToolStripSeparator()); continue; }
             var item = menuItems[command];
-            var button = new ToolStripButton(item.Text.Split('(')[0].TrimEnd('…'), item.Image, (_, _) => item.PerformClick()) { Name = "tool_" + command, DisplayStyle = ToolStripItemDisplayStyle.Image };
+            var button = new ToolStripButton(item.Text.Split('(')[0].TrimEnd('…'), item.Image, (_, _) => item.PerformClick()) { Name = "tool_" + command, DisplayStyle = ToolStripItemDisplayStyle.ImageAndText };
             item.EnabledChanged += (_, _) => button.Enabled = item.Enabled;
             toolbar.Items.Add(button);
         }
@@ -111,6 +111,7 @@ internal sealed class Form1 : ReferenceForm
             editorSplit.SplitterDistance = (int)(editorSplit.Height * 0.55);
             if (syntaxError is not null) ShowError(syntaxError, "色分け設定を読み込めませんでした。既定の設定で表示します。");
         };
+        Shown += (_, _) => ActiveDocument?.Editor.Focus();
         FormClosing += (_, e) => e.Cancel = e.CloseReason != CloseReason.ApplicationExitCall && !ConfirmCloseAll();
         AddDocument();
         UpdateCommands();
