@@ -161,7 +161,7 @@ public class EditorTests
             editor.Focus();
             Ui.Command(window, "complete");
             Ui.Until(() => editor.AutoCActive);
-            typeof(Scintilla).GetMethod("AutoCChoose", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(editor, null);
+            editor.AutoCComplete();
             Assert.Equal("SELECT", editor.Text);
         });
     }
