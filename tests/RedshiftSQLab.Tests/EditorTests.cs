@@ -36,7 +36,7 @@ public class EditorTests
         Ui.Run(() =>
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) => { if (Application.OpenForms.OfType<Form1>().FirstOrDefault() is { Visible: true } window) { title = window.ActiveDocument?.Text; items = [.. window.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())]; timer.Stop(); Application.Exit(); } };
+            timer.Tick += (_, _) => { if (Application.OpenForms.OfType<Form1>().FirstOrDefault() is { Visible: true } window) { title = window.ActiveDocument?.Text; items = [.. window.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())]; timer.Stop(); window.Close(); } };
             timer.Start();
             typeof(Form1).Assembly.GetType("RedshiftSQLab.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
         });
