@@ -107,12 +107,17 @@ internal sealed class Form1 : ReferenceForm
         Controls.Add(status);
         Load += (_, _) =>
         {
-            mainSplit.SplitterDistance = 280;
+            mainSplit.SplitterDistance = 340;
             editorSplit.SplitterDistance = (int)(editorSplit.Height * 0.55);
             if (syntaxError is not null) ShowError(syntaxError, "色分け設定を読み込めませんでした。既定の設定で表示します。");
         };
         Shown += (_, _) => ActiveDocument?.Editor.Focus();
-        FormClosing += (_, e) => e.Cancel = e.CloseReason != CloseReason.ApplicationExitCall && !ConfirmCloseAll();
+        FormClosing += (_, e) =>
+        {
+            // Ending the process during an export would leave its temporary file behind.
+            if (exporting is not null && e.CloseReason != CloseReason.ApplicationExitCall) { e.Cancel = true; ShowNotice("出力中です。出力を中止してから終了してください。"); }
+            else e.Cancel = e.CloseReason != CloseReason.ApplicationExitCall && !ConfirmCloseAll();
+        };
         AddDocument();
         UpdateCommands();
     }
@@ -420,7 +425,8 @@ internal sealed class Form1 : ReferenceForm
                 var result = await operation.ExecuteAsync(connection, sql,
                     rows => BeginInvoke(new Action(() => SetExecutionStatus(document, $"実行結果：取得中… {rows:N0}行"))), keepAllRows: true);
                 document.ResultGrid.Show(result);
-                outcome = $"成功：{result.TotalRows:N0}行" + (result.RecordsAffected >= 0 ? $"／更新 {result.RecordsAffected:N0}行" : "");
+                // psqlODBC also counts a SELECT's rows as affected, so only a statement without a result set reports updates.
+                outcome = $"成功：{result.TotalRows:N0}行" + (result.RecordsAffected >= 0 && result.Columns.Length == 0 ? $"／更新 {result.RecordsAffected:N0}行" : "");
             }
             finally { connectionGate.Release(); }
             document.Results.SelectedIndex = 0;
@@ -429,11 +435,13 @@ internal sealed class Form1 : ReferenceForm
         }
         catch (Exception ex)
         {
-            outcome = (ex is OperationCanceledException ? "中止：" : "失敗：") + QueryOperation.ErrorCodes(ex);
+            // A cancelled statement ends in the driver's own error (SQLSTATE 57014), not OperationCanceledException.
+            bool cancelled = ex is OperationCanceledException || operation.CancelRequested;
+            outcome = (cancelled ? "中止：" : "失敗：") + QueryOperation.ErrorCodes(ex);
             document.AppendLog($"{outcome}（{watch.Elapsed.TotalSeconds:0.000}秒）");
             document.Results.SelectedIndex = 1;
             SetExecutionStatus(document, "実行結果：" + outcome);
-            if (ex is not OperationCanceledException) ShowError(ex, "SQLの実行に失敗しました。");
+            if (!cancelled) ShowError(ex, "SQLの実行に失敗しました。");
         }
         finally
         {
@@ -442,7 +450,8 @@ internal sealed class Form1 : ReferenceForm
             UpdateCommands();
         }
         try { SqlHistoryStore.Append(SqlHistoryStore.DefaultPath, new SqlHistoryEntry(Guid.NewGuid(), started, ConnectionName, sql, outcome, watch.Elapsed.TotalSeconds)); }
-        catch (Exception ex) when (SqlHistoryStore.IsStorageError(ex)) { ShowNotice("SQL履歴を保存できませんでした。\n" + ex.Message); }
+        // An entry over the caps or an unknown file format throws InvalidDataException, which IsStorageError leaves out.
+        catch (Exception ex) when (SqlHistoryStore.IsStorageError(ex) || ex is InvalidDataException) { ShowNotice("SQL履歴を保存できませんでした。\n" + ex.Message); }
     }
 
     private void SetExecutionStatus(SqlDocument document, string status)
