@@ -106,11 +106,11 @@ internal sealed class QueryResultView : DataGridView
             Invalidate();
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { ErrorDialogOwner(ex); }
+        catch (Exception ex) { ShowSortError(ex); }
         finally { sorting = null; UseWaitCursor = false; }
     }
 
-    private void ErrorDialogOwner(Exception error)
+    private void ShowSortError(Exception error)
     {
         if (FindForm() is { } form) Dialogs.ErrorDialog.ShowError(form, "結果を並べ替えできませんでした。", error);
     }
