@@ -68,7 +68,7 @@ public class Scintilla : RichTextBox
     private readonly List<List<Change>> steps = [];
     private int undoPos, savePoint, undoLevel, busy, endStyled, stylingPos, changes, autoStart, braceStyle;
     private int braceA = -1, braceB = -1, caretHint = -1, anchorHint = -1;
-    private bool groupOpen, undoing, lastTyped, suppressKeyPress, repaintPending;
+    private bool groupOpen, undoing, lastTyped, suppressKeyPress, repaintPending, focusBeforeDialog;
     private char typed;
     private readonly HashSet<Keys> clearedKeys = [];
     private PopupList? popup;
@@ -311,8 +311,25 @@ public class Scintilla : RichTextBox
             base.BackColor = style.BackColor;
             base.ForeColor = style.ForeColor;
         }
+        RepaintAll();
+    }
+
+    // Mono gives every character the control's colour and font when either changes, as ReferenceTheme's colours for disabled boxes do.
+    protected override void OnForeColorChanged(EventArgs e) { base.OnForeColorChanged(e); RepaintAll(); }
+    protected override void OnFontChanged(EventArgs e) { base.OnFontChanged(e); RepaintAll(); }
+
+    private void RepaintAll()
+    {
         for (var i = 0; i < shown.Count; i++) shown[i] = 0;
         RepaintLater();
+    }
+
+    // A modal dialog disables its owner; Mono leaves no control focused once it closes, so the editor that had focus takes it back, as on Windows.
+    protected override void OnEnabledChanged(EventArgs e)
+    {
+        base.OnEnabledChanged(e);
+        if (!Enabled) focusBeforeDialog = Focused;
+        else if (focusBeforeDialog) { focusBeforeDialog = false; Focus(); }
     }
 
     protected override void OnHandleCreated(EventArgs e)
@@ -342,6 +359,8 @@ public class Scintilla : RichTextBox
         styles.InsertRange(p, new byte[inserted.Length]);
         shown.RemoveRange(p, removed.Length);
         shown.InsertRange(p, new int[inserted.Length]);
+        // Mono files a character typed at a line's end under the tag before the last character's, moving that colour onto it; both are painted again.
+        if (p > 0 && inserted.Length > 0) shown[p - 1] = 0;
         endStyled = Math.Min(endStyled, p);
         braceA = braceB = -1;
         var typedChar = typed != '\0' && inserted == (typed == '\r' ? "\n" : typed.ToString());
@@ -431,10 +450,17 @@ public class Scintilla : RichTextBox
     }
 
     // Every change made by the control or the stand-in passes here through OnTextChanged.
+    // Mono lays out a replacement with the caret still at the selection's end, past a line end that the new text moved,
+    // and fails; so the selection is removed first and the text inserted at a caret where it starts.
     private void Edit(int pos, int length, string s) => Run(() =>
     {
         BeginUndoAction();
-        try { Select(pos, length); SelectedText = Normalize(s); }
+        try
+        {
+            if (length > 0) { Select(pos, length); SelectedText = ""; }
+            Select(pos, 0);
+            SelectedText = Normalize(s);
+        }
         finally { EndUndoAction(); }
     });
 
@@ -559,8 +585,10 @@ public class Scintilla : RichTextBox
             {
                 var want = Want(i);
                 if (shown[i] == want) { i++; continue; }
+                // A line end shows no colour, and Mono's colouring of a range past one also colours the next line's first character.
+                if (text[i] == '\n') { shown[i++] = want; continue; }
                 var j = i + 1;
-                while (j < to && Want(j) == want) j++;
+                while (j < to && text[j] != '\n' && Want(j) == want) j++;
                 Select(i, j - i);
                 SelectionColor = Color.FromArgb(want);
                 for (; i < j; i++) shown[i] = want;

@@ -96,6 +96,14 @@ public class EditorTests
             editor.SetSelection(9, 7);
             Ui.Command(window, "delete");
             Assert.Equal("select  from t", editor.Text);
+            // A selection that ends at a line end, with more lines after it, is replaced too.
+            Type(window, "select alpha, beta from gamma;\nwhere delta = 1;");
+            editor.SetSelection(30, 7);
+            Clipboard.SetText("x1\nx2");
+            Ui.Command(window, "paste");
+            Assert.Equal(("select x1\nx2\nwhere delta = 1;", 12), (editor.Text, editor.CurrentPosition));
+            Ui.Command(window, "undo");
+            Assert.Equal("select alpha, beta from gamma;\nwhere delta = 1;", editor.Text);
         });
     }
 
@@ -127,6 +135,12 @@ public class EditorTests
             Assert.Equal("select\n    a,\n    b\nfrom\n    t\nwhere\n    x=1\n    and y=2", editor.Text);
             Ui.Command(window, "undo");
             Assert.Equal("select a,b from t where x=1 and y=2", editor.Text);
+            Type(window, "select a, b\nfrom t where x = 1 and y = 2\norder by a;");
+            editor.SetSelection(40, 19);
+            Ui.Command(window, "format");
+            Assert.Equal("select a, b\nfrom t where\n    x = 1\n    and y = 2\norder by a;", editor.Text);
+            Ui.Command(window, "undo");
+            Assert.Equal(("select a, b\nfrom t where x = 1 and y = 2\norder by a;", 40), (editor.Text, editor.CurrentPosition));
             Type(window, "select 'open");
             Ui.Answer(() => Ui.Command(window, "format"), DialogResult.OK);
             Assert.Equal("select 'open", editor.Text);
