@@ -93,6 +93,8 @@ internal static class QualifiedCompletions
             if (!statement[source].Identifier) continue;
             var names = new List<string> { statement[source++].Name };
             while (source + 1 < statement.Length && statement[source].Text == "." && statement[source + 1].Identifier) { names.Add(statement[source + 1].Name); source += 2; }
+            // The item being typed, such as "s." before the prefix, names no source yet.
+            if (source < statement.Length && statement[source].Text == "." && statement[source].End == prefixStart) continue;
             // A name followed by "(" is a table function rather than a table and is skipped.
             if (source < statement.Length && statement[source].Text == "(") continue;
             var qualifier = names[^1];

@@ -87,5 +87,12 @@ public class ExplorerTests
         Ui.Command(window, "complete");
         Ui.Until(() => editor.AutoCActive);
         Assert.Equal(["id", "note", "parent_id"], window.Controls.OfType<ListBox>().Single(list => list.Visible).Items.Cast<string>());
+        // "FROM schema." offers the schema's objects.
+        Ui.Until(() => explorer.Schemas.Contains(schema));
+        editor.Text = $"SELECT * FROM {schema}.";
+        editor.SetSelection(editor.TextLength, editor.TextLength);
+        Ui.Command(window, "complete");
+        Ui.Until(() => editor.AutoCActive);
+        Assert.Equal(["mv", "parent", "tbl", "v"], window.Controls.OfType<ListBox>().Single(list => list.Visible).Items.Cast<string>());
     });
 }
