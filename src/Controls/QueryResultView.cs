@@ -76,6 +76,8 @@ internal sealed class QueryResultView : DataGridView
                 Columns.Add(column);
             }
             RowCount = result.Rows.Count;
+            // Wide enough for the largest row number (drawn in RowPostPaint) beside the current-row glyph.
+            RowHeadersWidth = Math.Max(56, TextRenderer.MeasureText(RowCount.ToString("N0"), Font).Width + 20);
         }
         if (!ReferenceEquals(old.Result, old.source)) old.Result?.Dispose();
         old.source?.Dispose();
