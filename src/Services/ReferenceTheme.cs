@@ -15,7 +15,10 @@ internal static class ReferenceTheme
         if (SystemInformation.HighContrast) return;
         if (root is not ScintillaNET.Scintilla) root.ForeColor = C("#233c61");
         if (root is Form or GroupBox or TableLayoutPanel or FlowLayoutPanel or SplitContainer) root.BackColor = C("#f3f3f3");
-        if (root is TextBox textBox) textBox.BorderStyle = BorderStyle.FixedSingle;
+        // Mono rebuilds a TextBox's window when its border changes after the handle exists and leaves
+        // the old scroll bars' windows behind, unpainted over the first line; with the bars off
+        // meanwhile none are left.
+        if (root is TextBox textBox) { var bars = textBox.ScrollBars; textBox.ScrollBars = ScrollBars.None; textBox.BorderStyle = BorderStyle.FixedSingle; textBox.ScrollBars = bars; }
         if (root is TextBoxBase or ComboBox or NumericUpDown)
         {
             // Removing before adding keeps a single subscription when Apply runs again on the same
