@@ -317,6 +317,8 @@ internal sealed class Form1 : ReferenceForm
     {
         if (running.TryGetValue(document, out var operation)) _ = operation.RequestCancelAsync();
         resultHost.Controls.Remove(document.ResultSurface);
+        // Mono shows no page when a selected tab other than the last is removed, so the next one is selected first, as on Windows.
+        if (tabs.SelectedTab == document && tabs.SelectedIndex < tabs.TabCount - 1) tabs.SelectedIndex++;
         tabs.TabPages.Remove(document);
         document.Dispose();
         ShowActiveDocument();
@@ -435,6 +437,8 @@ internal sealed class Form1 : ReferenceForm
         }
         catch (Exception ex)
         {
+            // The history keeps the statement's own time, not the time the error dialog stays open.
+            watch.Stop();
             // A cancelled statement ends in the driver's own error (SQLSTATE 57014), not OperationCanceledException.
             bool cancelled = ex is OperationCanceledException || operation.CancelRequested;
             outcome = (cancelled ? "中止：" : "失敗：") + QueryOperation.ErrorCodes(ex);
