@@ -65,7 +65,8 @@ internal sealed class QueryResultView : DataGridView
         var old = (source, Result);
         source = Result = result;
         sortColumn = -1;
-        RowCount = 0;
+        // Mono's RowCount = 0 removes rows one at a time, moving a current cell on the last row up each time: minutes for a large result.
+        Rows.Clear();
         Columns.Clear();
         if (result is not null)
         {
