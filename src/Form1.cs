@@ -431,7 +431,7 @@ internal sealed class Form1 : ReferenceForm
                 outcome = $"成功：{result.TotalRows:N0}行" + (result.RecordsAffected >= 0 && result.Columns.Length == 0 ? $"／更新 {result.RecordsAffected:N0}行" : "");
             }
             finally { connectionGate.Release(); }
-            document.Results.SelectedIndex = 0;
+            ShowResultsPage(document, 0);
             document.AppendLog($"{outcome}（{watch.Elapsed.TotalSeconds:0.000}秒）");
             SetExecutionStatus(document, $"実行結果：{outcome}（{watch.Elapsed.TotalSeconds:0.000}秒）");
         }
@@ -443,7 +443,7 @@ internal sealed class Form1 : ReferenceForm
             bool cancelled = ex is OperationCanceledException || operation.CancelRequested;
             outcome = (cancelled ? "中止：" : "失敗：") + QueryOperation.ErrorCodes(ex);
             document.AppendLog($"{outcome}（{watch.Elapsed.TotalSeconds:0.000}秒）");
-            document.Results.SelectedIndex = 1;
+            ShowResultsPage(document, 1);
             SetExecutionStatus(document, "実行結果：" + outcome);
             if (!cancelled) ShowError(ex, "SQLの実行に失敗しました。");
         }
@@ -456,6 +456,14 @@ internal sealed class Form1 : ReferenceForm
         try { SqlHistoryStore.Append(SqlHistoryStore.DefaultPath, new SqlHistoryEntry(Guid.NewGuid(), started, ConnectionName, sql, outcome, watch.Elapsed.TotalSeconds)); }
         // An entry over the caps or an unknown file format throws InvalidDataException, which IsStorageError leaves out.
         catch (Exception ex) when (SqlHistoryStore.IsStorageError(ex) || ex is InvalidDataException) { ShowNotice("SQL履歴を保存できませんでした。\n" + ex.Message); }
+    }
+
+    // Mono's TabControl takes focus whenever its page changes; the editor keeps it, as on Windows.
+    private static void ShowResultsPage(SqlDocument document, int page)
+    {
+        bool typing = document.Editor.Focused;
+        document.Results.SelectedIndex = page;
+        if (typing) document.Editor.Focus();
     }
 
     private void SetExecutionStatus(SqlDocument document, string status)

@@ -68,10 +68,11 @@ public class Scintilla : RichTextBox
     private readonly List<List<Change>> steps = [];
     private int undoPos, savePoint, undoLevel, busy, endStyled, stylingPos, changes, autoStart, braceStyle;
     private int braceA = -1, braceB = -1, caretHint = -1, anchorHint = -1;
-    private bool groupOpen, undoing, lastTyped, suppressKeyPress, repaintPending, focusBeforeDialog;
+    private bool groupOpen, undoing, lastTyped, suppressKeyPress, repaintPending;
     private char typed;
     private readonly HashSet<Keys> clearedKeys = [];
     private PopupList? popup;
+    private Form? focusTakenBy;
     private string[] autoItems = [];
 
     public Scintilla()
@@ -324,12 +325,24 @@ public class Scintilla : RichTextBox
         RepaintLater();
     }
 
-    // A modal dialog disables its owner; Mono leaves no control focused once it closes, so the editor that had focus takes it back, as on Windows.
+    // Mono leaves no control focused once a dialog or another of the program's windows closes. The editor that lost focus to such
+    // a window takes it back when its own window is enabled again after a dialog, unless that window stays open beside it (the
+    // find dialog), as on Windows.
+    protected override void OnLostFocus(EventArgs e)
+    {
+        base.OnLostFocus(e);
+        focusTakenBy = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != FindForm() && form.ContainsFocus);
+    }
+
     protected override void OnEnabledChanged(EventArgs e)
     {
         base.OnEnabledChanged(e);
-        if (!Enabled) focusBeforeDialog = Focused;
-        else if (focusBeforeDialog) { focusBeforeDialog = false; Focus(); }
+        if (Enabled && focusTakenBy is not null) BeginInvoke(new Action(() =>
+        {
+            if (focusTakenBy is null or { IsDisposed: false, Visible: true, Modal: false }) return;
+            focusTakenBy = null;
+            Focus();
+        }));
     }
 
     protected override void OnHandleCreated(EventArgs e)
