@@ -315,9 +315,8 @@ public class Scintilla : RichTextBox
         RepaintAll();
     }
 
-    // Mono gives every character the control's colour and font when either changes, as ReferenceTheme's colours for disabled boxes do.
+    // Mono gives every character the control's colour when it changes, as ReferenceTheme's colours for disabled boxes do.
     protected override void OnForeColorChanged(EventArgs e) { base.OnForeColorChanged(e); RepaintAll(); }
-    protected override void OnFontChanged(EventArgs e) { base.OnFontChanged(e); RepaintAll(); }
 
     private void RepaintAll()
     {
