@@ -246,11 +246,11 @@ internal sealed class CsvPreviewForm : ReferenceForm
             // replaces an existing object.
             string testKey = S3ListingService.FolderPrefix(settings.Prefix) + "RedshiftSQLab_check_" + Guid.NewGuid().ToString("N") + ".txt";
             using (var client = S3ListingService.CreateClient(settings)) await client.PutObjectAsync(new PutObjectRequest { BucketName = settings.Bucket, Key = testKey, ContentBody = "RedshiftSQLab S3接続チェック", ContentType = "text/plain; charset=utf-8", IfNoneMatch = "*" }, cancellation.Token);
-            ShowNotice($"S3の一覧取得・書き込みを確認しました。\nチェック用ファイル：s3://{settings.Bucket}/{testKey}\n必要に応じて削除してください。\nRedshiftからのCOPYはこのチェックの対象外です。");
+            status.Text = "準備完了"; ShowNotice($"S3の一覧取得・書き込みを確認しました。\nチェック用ファイル：s3://{settings.Bucket}/{testKey}\n必要に応じて削除してください。\nRedshiftからのCOPYはこのチェックの対象外です。");
         }
         catch (OperationCanceledException) { status.Text = "中止しました。"; }
-        catch (Exception exception) { ShowError(exception, "S3に接続できませんでした。"); }
-        finally { pending = null; inputArea.Enabled = true; cancel.Enabled = false; status.Text = "準備完了"; UpdateAvailability(); }
+        catch (Exception exception) { status.Text = "準備完了"; ShowError(exception, "S3に接続できませんでした。"); }
+        finally { pending = null; inputArea.Enabled = true; cancel.Enabled = false; UpdateAvailability(); }
     }
     private void RequestCancel()
     {

@@ -67,7 +67,7 @@ internal static class ConnectionSettingsStore
         if (envelope?.Version != 1 || envelope.Settings is null)
             throw new InvalidDataException("対応していない設定形式です。");
         // Settings with a RawEndpoint skip validation, so a draft saved that way still loads.
-        if (envelope.Settings.RawEndpoint is null)
+        if (string.IsNullOrEmpty(envelope.Settings.RawEndpoint))
             envelope.Settings.Validate();
         // Secrets are restored under the same conditions used when saving; any other case yields
         // empty strings, never null.

@@ -53,7 +53,7 @@ internal static class SqlHistoryStore
     Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
     // The exclusive lock file serialises concurrent Append calls, so the load, modify and write
     // steps happen as one unit.
-    using var lockStream = new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+    using var lockStream = OpenLock(path + ".lock");
     var entries = Load(path);
     // Appending an Id that is already stored does nothing.
     if (entries.Any(e => e.Id == entry.Id)) return;
@@ -73,6 +73,17 @@ internal static class SqlHistoryStore
       File.Move(temp, path, overwrite: true);
     }
     finally { if (File.Exists(temp)) File.Delete(temp); }
+  }
+
+  /// <summary>A lock held by another Append is waited for, up to 5 seconds, so that entry is not lost.</summary>
+  private static FileStream OpenLock(string lockPath)
+  {
+    for (int attempt = 0; ; attempt++)
+    {
+      try { return new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+      // 32 is ERROR_SHARING_VIOLATION; any other error is thrown at once.
+      catch (IOException e) when ((e.HResult & 0xFFFF) == 32 && attempt < 250) { Thread.Sleep(20); }
+    }
   }
 
   private static void Validate(SqlHistoryEntry? entry)
