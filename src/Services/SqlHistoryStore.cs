@@ -75,7 +75,7 @@ internal static class SqlHistoryStore
     finally { if (File.Exists(temp)) File.Delete(temp); }
   }
 
-  /// <summary>A lock held by another Append is waited for, up to 5 seconds, so that entry is not lost.</summary>
+  /// <summary>別のAppendが持つロックは最大5秒待って取り、その履歴を失わない。</summary>
   private static FileStream OpenLock(string lockPath)
   {
     for (int attempt = 0; ; attempt++)
