@@ -1,20 +1,7 @@
-using System.CodeDom.Compiler;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Amazon;
-using Amazon.S3.Model;
-using Microsoft.Data.Sqlite;
 using RedshiftSQLab.Services;
 namespace RedshiftSQLab
 {

@@ -2,7 +2,6 @@ using RedshiftSQLab.Controls;
 using RedshiftSQLab.Services;
 using System.Threading;
 using System.Diagnostics;
-using Amazon.S3;
 using Amazon.S3.Model;
 
 namespace RedshiftSQLab.Dialogs;

@@ -1,20 +1,5 @@
-using System.CodeDom.Compiler;
 using System.ComponentModel;
-using System.Data.Common;
 using System.Drawing;
-using System.IO.Compression;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using System.Windows.Forms;
-using Amazon;
-using Amazon.S3.Model;
-using Microsoft.Data.Sqlite;
-using RedshiftSQLab.Services;
 namespace RedshiftSQLab.Services
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Data.Common;
-using System.Data.Odbc;
 
 namespace RedshiftSQLab.Services;
 

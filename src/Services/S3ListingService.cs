@@ -1,6 +1,5 @@
 using Amazon.S3;
 using Amazon.S3.Model;
-using System.Security.Cryptography;
 
 namespace RedshiftSQLab.Services;
 

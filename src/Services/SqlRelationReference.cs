@@ -1,8 +1,3 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Data.Common;
-using System.Data.Odbc;
-
 namespace RedshiftSQLab.Services;
 
 /// <summary>FROM句の対象として参照可能な関係名。</summary>
