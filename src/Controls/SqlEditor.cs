@@ -261,8 +261,8 @@ internal sealed class SqlEditor : Scintilla
         var qualified = start > 0 && GetCharAt(start - 1) == '.';
         // A pause alone opens no list unless something has been typed or a dot precedes the word.
         if (automatic && (!Focused || (!qualified && prefix.Length == 0))) return;
-        // Texts over 65536 characters are not sent for qualified lookup.
-        if (qualified && TextLength <= 65536 && PrepareCompletions is not null)
+        // Texts over MaxSqlLength characters are not sent for qualified lookup.
+        if (qualified && TextLength <= QualifiedCompletions.MaxSqlLength && PrepareCompletions is not null)
         {
             var revision = textRevision;
             await PrepareCompletions(Text, start);
@@ -273,7 +273,7 @@ internal sealed class SqlEditor : Scintilla
         }
         var metadata = MetadataCompletions?.Invoke() ?? [];
         var suggestions = qualified
-            ? TextLength <= 65536 ? QualifiedCompletions.Find(Text, start, prefix, metadata) : []
+            ? TextLength <= QualifiedCompletions.MaxSqlLength ? QualifiedCompletions.Find(Text, start, prefix, metadata) : []
             : SqlCompletions.Find(prefix, completionWords, metadata);
         activeCompletions = suggestions.ToDictionary(s => s.Label, s => s.InsertText, StringComparer.Ordinal);
         // The first argument is the length of the prefix already typed.

@@ -22,7 +22,7 @@ internal static class CopySqlBuilder
     {
         // The column count must equal the CSV's, within 1 to 16,384, since COPY maps columns by
         // position.
-        if (expectedColumns is < 1 or > 16_384 || columns.Count != expectedColumns)
+        if (expectedColumns is < 1 or > CsvInspectionService.MaxColumns || columns.Count != expectedColumns)
             throw new ArgumentException(
                 $"CSVは{expectedColumns:N0}列です。同じ数の取り込み先列を、CSVの順に指定してください。");
         foreach (string column in columns)
