@@ -14,11 +14,11 @@ internal static class MetadataQueries {
     /// before a query is built.
     /// </summary>
     internal static MetadataRequest Objects(string schema, int kind) {
-        if (kind is < 0 or > 3) throw new ArgumentOutOfRangeException(nameof(kind));
+        if (kind is < SqlSourceKind.Table or > SqlSourceKind.ExternalTable) throw new ArgumentOutOfRangeException(nameof(kind));
         // Materialized views come from their own view with an empty remarks column, so the result
         // keeps the same two-column shape as the other kinds.
-        if (kind == 2) return new MetadataRequest("SELECT name, '' AS remarks FROM svv_mv_info WHERE database_name = current_database() AND schema_name = ? ORDER BY name", schema);
-        string type = kind switch { 1 => "VIEW", 3 => "EXTERNAL TABLE", _ => "TABLE" };
+        if (kind == SqlSourceKind.MaterializedView) return new MetadataRequest("SELECT name, '' AS remarks FROM svv_mv_info WHERE database_name = current_database() AND schema_name = ? ORDER BY name", schema);
+        string type = kind switch { SqlSourceKind.View => "VIEW", SqlSourceKind.ExternalTable => "EXTERNAL TABLE", _ => "TABLE" };
         return new MetadataRequest("""
             SELECT t.table_name, t.remarks FROM svv_all_tables t
             WHERE t.database_name = current_database() AND t.schema_name = ? AND t.table_type = ?
@@ -90,9 +90,9 @@ internal static class MetadataQueries {
     /// </summary>
     internal static int ObjectKind(QueryResult result, string[] row) {
         string subtype = Value(result, row, "table_subtype") ?? "", type = Value(result, row, "table_type") ?? "";
-        if (subtype.Equals("MATERIALIZED VIEW", StringComparison.OrdinalIgnoreCase)) return 2;
-        if (type.Contains("EXTERNAL", StringComparison.OrdinalIgnoreCase) || subtype.Contains("EXTERNAL", StringComparison.OrdinalIgnoreCase)) return 3;
-        return type.Contains("VIEW", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+        if (subtype.Equals("MATERIALIZED VIEW", StringComparison.OrdinalIgnoreCase)) return SqlSourceKind.MaterializedView;
+        if (type.Contains("EXTERNAL", StringComparison.OrdinalIgnoreCase) || subtype.Contains("EXTERNAL", StringComparison.OrdinalIgnoreCase)) return SqlSourceKind.ExternalTable;
+        return type.Contains("VIEW", StringComparison.OrdinalIgnoreCase) ? SqlSourceKind.View : SqlSourceKind.Table;
     }
 
     internal static string[][] OrderedColumns(QueryResult result) {

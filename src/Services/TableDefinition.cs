@@ -18,8 +18,8 @@ internal static class TableDefinition
     /// </summary>
     internal static MetadataRequest Ddl(string schema, string table, int kind) => kind switch
     {
-        0 => new MetadataRequest($"SHOW TABLE {MetadataQueries.Qualified(schema, table)}", []),
-        1 or 2 => new MetadataRequest($"SHOW VIEW {MetadataQueries.Qualified(schema, table)}", []),
+        SqlSourceKind.Table => new MetadataRequest($"SHOW TABLE {MetadataQueries.Qualified(schema, table)}", []),
+        SqlSourceKind.View or SqlSourceKind.MaterializedView => new MetadataRequest($"SHOW VIEW {MetadataQueries.Qualified(schema, table)}", []),
         _ => throw new ArgumentException("外部テーブルのDDL取得は現在未対応です。")
     };
     /// <summary>
