@@ -68,9 +68,9 @@ internal sealed class CsvPreviewForm : ReferenceForm
         source.Controls.Add(Group("CSVの設定", csv, true), 0, 2); grid.Controls.Add(source, 0, 0);
         target = Rows(7, true); target.RowStyles[6] = new(SizeType.Percent, 100); var summary = Line(0, 18, 0, 82); summary.Controls.Add(TextLabel("スキーマ"), 0, 0); summary.Controls.Add(schema, 1, 0); summary.Controls.Add(TextLabel("テーブル"), 2, 0); summary.Controls.Add(table, 3, 0);
         var method = Line(0, 0, 0, 100); method.Margin = new(0, 6, 0, 6); method.Controls.Add(TextLabel("取り込み方法"), 0, 0); method.Controls.Add(append, 1, 0); method.Controls.Add(replace, 2, 0); method.Controls.Add(modeSummary, 3, 0);
-        Label description = TextLabel("CSVの1列目から、テーブルの1列目へ順番に取り込みます。空欄の文字列は空文字、\\N はNULLとして取り込みます。"), note2 = TextLabel("S3にアップロードしたCSV・manifestファイルは、成功・失敗・中止にかかわらず削除しません。必要に応じて削除してください。"); Wrap(description, target); Wrap(note2, target);
+        Label description = TextLabel("CSVの1列目から、テーブルの1列目へ順番に取り込みます。空欄の文字列は空文字、\\N はNULLとして取り込みます。"), uploadNote = TextLabel("S3にアップロードしたCSV・manifestファイルは、成功・失敗・中止にかかわらず削除しません。必要に応じて削除してください。"); Wrap(description, target); Wrap(uploadNote, target);
         pairs.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "CSVの列名", Width = 130, SortMode = DataGridViewColumnSortMode.NotSortable }); pairs.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "取り込み先の列名", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, SortMode = DataGridViewColumnSortMode.NotSortable }); pairs.Visible = columnSummary.Visible = false;
-        target.Controls.Add(summary, 0, 0); target.Controls.Add(method, 0, 1); target.Controls.Add(columnSummary, 0, 2); target.Controls.Add(pairs, 0, 3); target.Controls.Add(description, 0, 4); target.Controls.Add(note2, 0, 5); grid.Controls.Add(Group("インポート先", target, true), 1, 0);
+        target.Controls.Add(summary, 0, 0); target.Controls.Add(method, 0, 1); target.Controls.Add(columnSummary, 0, 2); target.Controls.Add(pairs, 0, 3); target.Controls.Add(description, 0, 4); target.Controls.Add(uploadNote, 0, 5); grid.Controls.Add(Group("インポート先", target, true), 1, 0);
         rows.Controls.Add(grid, 0, 0); status.Margin = new(0, 4, 0, 8); rows.Controls.Add(status, 0, 1); var progressLine = Line(100, 0); percent.Margin = new(6, 0, 4, 0); progressLine.Controls.Add(progress, 0, 0); progressLine.Controls.Add(percent, 1, 0); rows.Controls.Add(progressLine, 0, 2);
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new(0, 6, 0, 0), Margin = Padding.Empty };
         cancel.MinimumSize = start.MinimumSize = new(100, 30); start.Enabled = cancel.Enabled = false; var close = Button("キャンセル"); close.MinimumSize = new(100, 30); buttons.Controls.AddRange([close, cancel, start]); rows.Controls.Add(buttons, 0, 3); Controls.Add(rows);
@@ -273,7 +273,7 @@ internal sealed class CsvPreviewForm : ReferenceForm
         var reported = new Progress<string>(message => { if (pending != cancellation) return; status.Text = message; if (message.StartsWith("確定中")) cancel.Enabled = false; });
         try
         {
-            // The role is passed trimmed, but line 211 saves the untrimmed text as the profile's
+            // The role is passed trimmed, but the untrimmed text is saved below as the profile's
             // preference.
             var copied = await CsvImportOperation.RunAsync(connectionSettings, s3Settings with { SecretAccessKey = secret.Text }, snapshot, schema.Text, table.Text, targetColumns, overwrite, roleAuth.Checked, role.Text.Trim(), reported, cancellation.Token);
             status.Text = $"インポート完了：{copied:N0}行"; progress.Style = ProgressBarStyle.Blocks; progress.Value = 100; percent.Text = "100%";

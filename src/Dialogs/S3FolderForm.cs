@@ -34,7 +34,7 @@ internal sealed class S3FolderForm : ReferenceForm
         Text = "RedshiftSQLab — S3フォルダーの選択"; ClientSize = new(920,520); MinimumSize=new(760,420); StartPosition=FormStartPosition.CenterParent;
         var layout = new TableLayoutPanel { Dock=DockStyle.Fill, Padding=new Padding(12), ColumnCount=1, RowCount=4 };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); layout.RowStyles.Add(new RowStyle()); layout.RowStyles.Add(new RowStyle(SizeType.Percent,100)); layout.RowStyles.Add(new RowStyle()); layout.RowStyles.Add(new RowStyle());
-        var top = new TableLayoutPanel { Dock=DockStyle.Fill, AutoSize=true, ColumnCount=3 }; top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); for(int _=0;_<2;_++) top.ColumnStyles.Add(new ColumnStyle()); top.Controls.Add(path,0,0); top.Controls.Add(go,1,0); top.Controls.Add(up,2,0); layout.Controls.Add(top,0,0);
+        var top = new TableLayoutPanel { Dock=DockStyle.Fill, AutoSize=true, ColumnCount=3 }; top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); for(int column=0;column<2;column++) top.ColumnStyles.Add(new ColumnStyle()); top.Controls.Add(path,0,0); top.Controls.Add(go,1,0); top.Controls.Add(up,2,0); layout.Controls.Add(top,0,0);
         grid.Columns.Add(new DataGridViewImageColumn { Name="icon", HeaderText="", Width=26, AutoSizeMode=DataGridViewAutoSizeColumnMode.None, ImageLayout=DataGridViewImageCellLayout.Normal });
         grid.Columns.Add("name","名前"); grid.Columns.Add("created","作成日時"); grid.Columns.Add("modified","更新日時");
         grid.Columns[1].FillWeight=50; grid.Columns[2].FillWeight=grid.Columns[3].FillWeight=25;

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace RedshiftSQLab.Services;
 
-/// <summary>SQLの予約語をUIに記載せず`SQL/syntax.json`から読む。</summary>
+/// <summary>SQLの予約語をUIに記載せず`setting/redshift_syntax.json`から読む。</summary>
 internal sealed class SqlSyntaxDefinition
 {
   internal static SqlSyntaxDefinition Load(string path)
