@@ -67,16 +67,16 @@ internal static class QualifiedCompletions
         };
         var references = new List<SqlRelationReference?>();
         var ambiguous = false;
-        var derived = false;
+        var inFromList = false;
         for (var i = 0; i < statement.Length; i++)
         {
             if (levels[i] != current) continue;
             // These keywords end a FROM list, so a later comma is no longer read as the next
             // relation.
-            if (new[] { "WHERE", "GROUP", "ORDER", "HAVING", "QUALIFY", "LIMIT", "OFFSET", "ON", "UNION", "EXCEPT", "INTERSECT" }.Any(statement[i].Is)) derived = false;
+            if (new[] { "WHERE", "GROUP", "ORDER", "HAVING", "QUALIFY", "LIMIT", "OFFSET", "ON", "UNION", "EXCEPT", "INTERSECT" }.Any(statement[i].Is)) inFromList = false;
             var startsRelation = statement[i].Is("FROM") || statement[i].Is("JOIN");
-            if (startsRelation) derived = true;
-            if (!startsRelation && (!derived || statement[i].Text != ",")) continue;
+            if (startsRelation) inFromList = true;
+            if (!startsRelation && (!inFromList || statement[i].Text != ",")) continue;
             var source = i + 1;
             if (source >= statement.Length) continue;
             // A subquery source whose alias matches the qualifier has no catalog columns, so it
