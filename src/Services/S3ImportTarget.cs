@@ -1,4 +1,3 @@
-
 namespace RedshiftSQLab.Services;
 
 internal sealed record S3ImportTarget(
